@@ -1,0 +1,11 @@
+namespace SmartwallLauncher
+{
+    internal class GameManager
+    {
+
+
+    }
+
+    
+
+}

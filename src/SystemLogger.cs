@@ -1,0 +1,9 @@
+namespace SmartwallLauncher
+{
+    static class SystemLogger
+    {
+        public static void LogToSystemLogFile(string Entry)
+        {
+        }
+    }
+}
