@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace SmartwallLauncher.Tests
+{
+    /// <summary>Base of the tests: points ApplicationData (XDG_CONFIG_HOME) at a temporary folder, so no real licence is touched.</summary>
+    public abstract class TestFolders
+    {
+        public static readonly string Config = NewFolder();
+
+        static TestFolders()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+        }
+
+        public static string NewFolder()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "smartwall-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+
+    /// <summary>
+    /// Runs the launcher as Program does, Main on its own UI thread, in a new AppDomain whose base
+    /// is a copy of the launcher's folder: its singletons start anew, and an update may empty it.
+    /// </summary>
+    public class Launcher : MarshalByRefObject
+    {
+        /// <summary>Copies the launcher's files into <paramref name="folder"/> and starts it there.</summary>
+        public static Launcher StartIn(string folder)
+        {
+            foreach (string f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+                File.Copy(f, Path.Combine(folder, Path.GetFileName(f)), true);
+            AppDomain domain = AppDomain.CreateDomain(folder, null, new AppDomainSetup { ApplicationBase = folder });
+            Launcher l = (Launcher)domain.CreateInstanceFromAndUnwrap(
+                Path.Combine(folder, Path.GetFileName(typeof(Launcher).Assembly.Location)), typeof(Launcher).FullName);
+            l.Start();
+            return l;
+        }
+
+        Main _Main;
+
+        void Start()
+        {
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread ui = new Thread(() =>
+            {
+                _Main = new Main();
+                _Main.Shown += delegate { ready.Set(); };
+                Application.Run(_Main);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            ready.WaitOne();
+        }
+
+        public string Log
+        {
+            get { return (string)_Main.Invoke(new Func<string>(() => _Main.Controls[0].Text)); }
+        }
+
+        /// <summary>Waits up to a minute for <paramref name="line"/> in the log, and returns the log.</summary>
+        public string WaitFor(string line)
+        {
+            for (int i = 0; i < 600 && !Log.Contains(line); i++)
+                Thread.Sleep(100);
+            return Log;
+        }
+    }
+}
