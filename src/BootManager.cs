@@ -14,7 +14,7 @@ namespace SmartwallLauncher
             bool res = false;
             if (_Central == null)
             {
-                string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).Remove(0, 6) + System.IO.Path.DirectorySeparatorChar + "Smartwall.exe";
+                string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + System.IO.Path.DirectorySeparatorChar + "Smartwall.exe";
                 if (File.Exists(path))
                 {
                     ProcessStartInfo info = new ProcessStartInfo(path);

@@ -39,12 +39,12 @@ namespace SmartwallLauncher
 
         public static string NAME_FOR_OLD_LAUNCHER = "SmartwallLauncherOld.exe";
 
-        public static string GAMES_FOLDER = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).Remove(0, 6) + System.IO.Path.DirectorySeparatorChar + "Games";
+        public static string GAMES_FOLDER = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + System.IO.Path.DirectorySeparatorChar + "Games";
         static List<string> installedGames;
 
         public static void CheckAndRemoveOldLauncher()
         {
-            string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).Remove(0, 6)
+            string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location)
                 + System.IO.Path.DirectorySeparatorChar + NAME_FOR_OLD_LAUNCHER;
 
             if (File.Exists(path))
@@ -55,8 +55,8 @@ namespace SmartwallLauncher
 
         public static void UninstallSystem()
         {
-            string currentFolder = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).Remove(0, 6);
-            string ownPath = System.Reflection.Assembly.GetExecutingAssembly().CodeBase.Remove(0, 8);
+            string currentFolder = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            string ownPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
             string newLauncherName = currentFolder + System.IO.Path.DirectorySeparatorChar + NAME_FOR_OLD_LAUNCHER;
             File.Move(ownPath, newLauncherName);
 
@@ -157,7 +157,7 @@ namespace SmartwallLauncher
 
         public static void UninstallAllContent()
         {
-            string currentFolder = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).Remove(0, 6);
+            string currentFolder = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             if (Directory.Exists(currentFolder + System.IO.Path.DirectorySeparatorChar + "Games"))
             {
                 Directory.Delete(currentFolder + System.IO.Path.DirectorySeparatorChar + "Games");

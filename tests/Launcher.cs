@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using Xunit;
+
+// The tests share ApplicationData, the working directory and the launcher's folder.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SmartwallLauncher.Tests
 {
@@ -56,6 +60,12 @@ namespace SmartwallLauncher.Tests
             ui.IsBackground = true;
             ui.Start();
             ready.WaitOne();
+        }
+
+        /// <summary>Runs <paramref name="f"/> (a lambda that captures nothing) in the launcher's domain.</summary>
+        public T Run<T>(Func<T> f)
+        {
+            return f();
         }
 
         public string Log
