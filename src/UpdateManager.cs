@@ -32,7 +32,7 @@ namespace SmartwallLauncher
             {
                 using (var client = new WebClient())
                 {
-                    using (var stream = client.OpenRead("http://google.com/generate_204"))
+                    using (var stream = client.OpenRead(CONNECTION_CHECK_URL))
                     {
                         isAvailable = true;
                     }
@@ -54,7 +54,7 @@ namespace SmartwallLauncher
             bool update = false;
             try
             {
-                WebRequest request = WebRequest.Create("https://files.example/Smartwall/master/README.md");
+                WebRequest request = WebRequest.Create(SYSTEM_README_URL);
                 string result;
                 using (WebResponse response = request.GetResponse())
                 {
@@ -127,6 +127,9 @@ namespace SmartwallLauncher
 
         public static string DOWNLOAD_FOLDER = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         public static string SYSTEM_DOWNLOAD_FILENAME = "SmartwallSystem.zip";
+        public static string CONNECTION_CHECK_URL = "http://google.com/generate_204";
+        public static string SYSTEM_README_URL = "https://files.example/Smartwall/master/README.md";
+        public static string SYSTEM_DOWNLOAD_URL = "https://files.example/Smartwall/archive/master.zip";
 
         static private void StartDownloadSystemFiles()
         {
@@ -135,7 +138,7 @@ namespace SmartwallLauncher
             wc.Headers.Add("user-agent", String.Format("Chrome/18.0.1025.133(compatible; MSIE 6.0; {0}; .NET CLR {1};)", Environment.OSVersion.VersionString, Environment.Version));
             wc.DownloadProgressChanged += DownloadProgressCallback;
             wc.DownloadFileCompleted += EndDownloadSystemFiles;
-            wc.DownloadFileAsync(new Uri("https://files.example/Smartwall/archive/master.zip"), DOWNLOAD_FOLDER + Path.DirectorySeparatorChar + SYSTEM_DOWNLOAD_FILENAME, "bc8e8f3f5d9e819d17e6e04e90896c67631c45e9");
+            wc.DownloadFileAsync(new Uri(SYSTEM_DOWNLOAD_URL), DOWNLOAD_FOLDER + Path.DirectorySeparatorChar + SYSTEM_DOWNLOAD_FILENAME, "bc8e8f3f5d9e819d17e6e04e90896c67631c45e9");
         }
 
         static volatile int _PrevousPercentageLines = 0;

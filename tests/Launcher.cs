@@ -68,6 +68,20 @@ namespace SmartwallLauncher.Tests
             return f();
         }
 
+        /// <summary>Queues <paramref name="a"/> (a lambda that captures nothing) on the launcher's UI thread.</summary>
+        public void OnUiThread(Action a)
+        {
+            _Main.BeginInvoke(a);
+        }
+
+        /// <summary>Points UpdateManager's addresses at the stand-in update server.</summary>
+        public void UseServer(string url)
+        {
+            UpdateManager.CONNECTION_CHECK_URL = url + "/generate_204";
+            UpdateManager.SYSTEM_README_URL = url + "/README.md";
+            UpdateManager.SYSTEM_DOWNLOAD_URL = url + "/master.zip";
+        }
+
         public string Log
         {
             get { return (string)_Main.Invoke(new Func<string>(() => _Main.Controls[0].Text)); }
