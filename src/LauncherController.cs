@@ -199,7 +199,6 @@ namespace SmartwallLauncher
 
         private void ConnectionRestored()
         {
-            _WaitForConnection.Dispose();
             _WaitForConnection = null;
 
             int noOfActionsWaiting = _ActionsWaitingForinternet.Count;
@@ -211,9 +210,7 @@ namespace SmartwallLauncher
 
         private bool CheckInternetConnection()
         {
-            Ping myPing = new Ping();
-            PingReply reply = myPing.Send("www.google.com");
-            return reply.Status == IPStatus.Success;
+            return UpdateManager.CheckInternetConnection();
         }
 
         private void RebootCentralApplication()

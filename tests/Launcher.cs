@@ -25,6 +25,23 @@ namespace SmartwallLauncher.Tests
             Directory.CreateDirectory(path);
             return path;
         }
+
+        /// <summary>Makes a new working directory that holds the shutdown stand-in, and returns its shutdown.log.</summary>
+        public static string NewWorkingDirectory()
+        {
+            Environment.CurrentDirectory = NewFolder();
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "shutdown.exe"), "shutdown.exe");
+            return Path.GetFullPath("shutdown.log");
+        }
+
+        /// <summary>Waits up to ten seconds for <paramref name="file"/>, and returns its text.</summary>
+        public static string WaitForFile(string file)
+        {
+            for (int i = 0; i < 100 && !File.Exists(file); i++)
+                Thread.Sleep(100);
+            Thread.Sleep(200);
+            return File.ReadAllText(file);
+        }
     }
 
     /// <summary>

@@ -35,8 +35,7 @@ namespace SmartwallLauncher.Tests
             File.WriteAllText(Path.Combine(folder, "Old.dll"), "old");
             Directory.CreateDirectory(Path.Combine(folder, "Games", "Cat", "A"));
             File.WriteAllText(Path.Combine(folder, "Games", "Cat", "A", "game.exe"), "game");
-            Environment.CurrentDirectory = NewFolder();
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "shutdown.exe"), "shutdown.exe");
+            NewWorkingDirectory();
             return Launcher.StartIn(folder);
         }
 
@@ -53,9 +52,7 @@ namespace SmartwallLauncher.Tests
             Assert.True(File.Exists(Path.Combine(folder, "Modules", "Module.dll")));
             Assert.False(File.Exists(Path.Combine(Config, "SmartwallSystem.zip")));
             Assert.False(Directory.Exists(Path.Combine(Config, "NewSys")));
-            for (int i = 0; i < 100 && !File.Exists("shutdown.log"); i++)
-                System.Threading.Thread.Sleep(100);
-            Assert.Equal("shutdown -r -t 5" + Environment.NewLine, File.ReadAllText("shutdown.log"));
+            Assert.Equal("shutdown -r -t 5" + Environment.NewLine, WaitForFile("shutdown.log"));
         }
 
         [Fact]
