@@ -16,10 +16,10 @@ namespace SmartwallLauncher.Tests
             Launcher l = Launcher.StartIn(folder);
 
             Assert.True(l.Run(() => BootManager.BootCentralApplication(true)));
+            Environment.SetEnvironmentVariable("SMARTWALL_EXIT_CODE", null);
             Assert.EndsWith("Central Started.", l.Log);
             Assert.Equal("shutdown -r -t 5" + Environment.NewLine, WaitForFile(shutdownLog));
             Assert.Equal("Smartwall UpdateNeeded" + Environment.NewLine, File.ReadAllText(Path.Combine(folder, "Smartwall.log")));
-            Environment.SetEnvironmentVariable("SMARTWALL_EXIT_CODE", null);
         }
 
         [Fact]
