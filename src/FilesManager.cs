@@ -160,7 +160,7 @@ namespace SmartwallLauncher
             string currentFolder = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             if (Directory.Exists(currentFolder + System.IO.Path.DirectorySeparatorChar + "Games"))
             {
-                Directory.Delete(currentFolder + System.IO.Path.DirectorySeparatorChar + "Games");
+                Directory.Delete(currentFolder + System.IO.Path.DirectorySeparatorChar + "Games", true);
             }
         }
 
@@ -224,7 +224,10 @@ namespace SmartwallLauncher
         private static void MapInstalledContent()
         {
             installedGames = new List<string>();
-            CheckFolder(GAMES_FOLDER);
+            if (Directory.Exists(GAMES_FOLDER))
+            {
+                CheckFolder(GAMES_FOLDER);
+            }
         }
 
         private static void CheckFolder(string path)

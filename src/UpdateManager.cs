@@ -265,7 +265,7 @@ namespace SmartwallLauncher
 
             Console.WriteLine("Get remote version");
             string rPath = _FileServer.DownloadFileFromFileServer(Path.Combine(pathOfGame, _VersionFileName));
-            string rVersion = File.ReadAllText(rPath);
+            string rVersion = rPath.Equals(String.Empty) ? String.Empty : File.ReadAllText(rPath);
             int rVersionNumber = 0;
 
             if ( !Int32.TryParse(rVersion, out rVersionNumber))

@@ -72,6 +72,19 @@ namespace SmartwallLauncher.Tests
             Assert.True(File.Exists(Path.Combine(folder, "Games/Cat/A/game.exe")));
             Assert.False(Directory.Exists(Path.Combine(folder, "Games/Cat/Expired")));
             Assert.False(Directory.Exists(Path.Combine(folder, "Games/Lone")));
+
+            l.Run(() => { FilesManager.UninstallAllContent(); return 0; });
+            Assert.False(Directory.Exists(Path.Combine(folder, "Games")));
+        }
+
+        [Fact]
+        public void WithoutAGamesFolderNothingIsDeletedAndTheLicencedGamesAreMissing()
+        {
+            SaveLicence();
+            Launcher l = Launcher.StartIn(NewFolder());
+
+            Assert.False(l.Run(() => LicenceManager.DeleteUnlicencedContent()));
+            Assert.True(l.Run(() => LicenceManager.CheckForMissingContent()));
         }
     }
 }

@@ -24,6 +24,21 @@ namespace SmartwallLauncher.Tests
             }
         }
 
+        [Fact]
+        public void AGameUpdateGivesUpWhenTheFileServerIsUnreachable()
+        {
+            string folder = NewFolder();
+            File.WriteAllText(Path.Combine(folder, "FtpServerInfo.xml"), "<FtpServerInfoContainer>"
+                + "<FtpServerAdress>127.0.0.1</FtpServerAdress><FtpServerPort>1</FtpServerPort></FtpServerInfoContainer>");
+            string game = Path.Combine(Config, "Games", "Unreachable");
+            Directory.CreateDirectory(game);
+            File.WriteAllText(Path.Combine(game, "VersionFile.txt"), "1");
+            Launcher l = Launcher.StartIn(folder);
+
+            l.Run(() => { UpdateManager.UpdateGame(Path.Combine("Games", "Unreachable")); return 0; });
+            Assert.Equal("1", File.ReadAllText(Path.Combine(game, "VersionFile.txt")));
+        }
+
         /// <summary>
         /// Prepares a launcher's folder with an old system, and a working directory with the
         /// shutdown stand-in, and starts the launcher there.
