@@ -40,18 +40,19 @@ namespace SmartwallLauncher
             error = p.StandardError.ReadToEnd();
             p.WaitForExit();
             p.Close();
-            // Any stderr text is logged as a failure, but parsing of the output still goes ahead.
+            // Any stderr text is logged as a failure and ends the check.
             if (!string.IsNullOrEmpty(error))
             {
                 LauncherController.Instance.LogToUI("Failed to check versions.");
+                return;
             }
 
             // Lines are split on "\n" with empty lines dropped, so a trailing "\r" stays on each
-            // line; a status output with fewer than two lines makes results[1] throw.
+            // line; a status output with fewer than two lines counts as up to date.
             var results = output.Split(new string[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
             // check if we are behind
-            if (results[1].Contains("Your branch is behind") || results[1].Contains("diverged"))
+            if (results.Length > 1 && (results[1].Contains("Your branch is behind") || results[1].Contains("diverged")))
             {
                 NeedsUpdates = true;
                 LauncherController.Instance.LogToUI("Updates are availible.");
@@ -107,10 +108,9 @@ namespace SmartwallLauncher
             }
 
             // When local edits block the pull, they are committed and the pull is retried by
-            // recursion; each retry that hits the same message commits again before pulling.
-            if (error.Contains("files would be overwritten"))
+            // recursion; a commit that fails ends the update through the callback instead.
+            if (error.Contains("files would be overwritten") && CommitChanges())
             {
-                CommitChanges();
                 UpdateSmartwall(callback, callingThread);
             }
             else
@@ -121,7 +121,8 @@ namespace SmartwallLauncher
             }
         }
 
-        private static void CommitChanges()
+        /// <returns>Returns true if the changes were committed</returns>
+        private static bool CommitChanges()
         {
             var info = new ProcessStartInfo();
             info.CreateNoWindow = true;
@@ -151,7 +152,9 @@ namespace SmartwallLauncher
             p.BeginOutputReadLine();
             error = p.StandardError.ReadToEnd();
             p.WaitForExit();
+            bool committed = p.ExitCode == 0;
             p.Close();
+            return committed;
         }
 
         /// <summary>
