@@ -37,10 +37,11 @@ namespace SmartwallLauncher
             {
                 string url = Path.Combine(_Url, "GetFile", fileToDownload);
 
-                WebClient wc = new WebClient();
-
-                result = Path.Combine(UpdateManager.DOWNLOAD_FOLDER, Path.GetRandomFileName());
-                wc.DownloadFile(url, result);
+                using (WebClient wc = new WebClient())
+                {
+                    result = Path.Combine(UpdateManager.DOWNLOAD_FOLDER, Path.GetRandomFileName());
+                    wc.DownloadFile(url, result);
+                }
             }
 
             return result;

@@ -56,6 +56,7 @@ namespace SmartwallLauncher
 
                 string fileName = Path.GetFileName(pathOnServer);
                 string path = Path.Combine(UpdateManager.DOWNLOAD_FOLDER, "Cache", fileName);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
 
                 using (Stream fileStream = File.Create(path))
                 {
