@@ -30,11 +30,9 @@ namespace SmartwallLauncher
             p.WaitForExit();
             p.Close();
             LauncherController.Instance.LogToUI("Fetched remote references.");
-            // The same start info is reused, so window and redirection settings carry over from
-            // the fetch.
-            info.FileName = "C:\\Program Files\\Git\\bin\\git.exe";
+            // The same start info is reused, so the program, folder, window and redirection settings
+            // carry over from the fetch.
             info.Arguments = "status -uno";
-            info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
             p = Process.Start(info);
             output = p.StandardOutput.ReadToEnd();
             error = p.StandardError.ReadToEnd();
@@ -75,7 +73,7 @@ namespace SmartwallLauncher
             {
                 _Update = Task.Factory.StartNew(() => { UpdateSmartwall(callback, mainThread); });
             }
-            else if (!(!_Update.IsCompleted && !_Update.IsCanceled) || _Update.IsFaulted)
+            else if (_Update.IsCompleted || _Update.IsCanceled || _Update.IsFaulted)
             {
                 _Update = Task.Factory.StartNew(() => { UpdateSmartwall(callback, mainThread); });
             }
