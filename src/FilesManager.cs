@@ -90,8 +90,7 @@ namespace SmartwallLauncher
                 string dName = Path.GetFileName(d);
                 if (!foldersNotToTouchWhenUninstalling.Contains(dName))
                 {
-                    DirectoryInfo di;
-                    di = new DirectoryInfo(d);
+                    DirectoryInfo di = new DirectoryInfo(d);
                     di.Attributes = FileAttributes.Normal;
 
                     if (DeleteContentOfFolder(di.FullName))
@@ -157,10 +156,9 @@ namespace SmartwallLauncher
 
         public static void UninstallAllContent()
         {
-            string currentFolder = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            if (Directory.Exists(currentFolder + System.IO.Path.DirectorySeparatorChar + "Games"))
+            if (Directory.Exists(GAMES_FOLDER))
             {
-                Directory.Delete(currentFolder + System.IO.Path.DirectorySeparatorChar + "Games", true);
+                Directory.Delete(GAMES_FOLDER, true);
             }
         }
 
