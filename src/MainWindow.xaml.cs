@@ -42,8 +42,7 @@ namespace SmartwallLauncher
             ProgressBar.Value = progress;
 
             TimeSpan timePast = (DateTime.Now - _StartupTime);
-            timePast = new TimeSpan(timePast.Ticks);
-            EstimatedTimeRemaining2.Text = _formatTimeLabel(timePast.Hours) + ":" + _formatTimeLabel(timePast.Minutes) + ":" + _formatTimeLabel(timePast.Seconds); ;
+            EstimatedTimeRemaining2.Text = _formatTimeLabel(timePast.Hours) + ":" + _formatTimeLabel(timePast.Minutes) + ":" + _formatTimeLabel(timePast.Seconds);
 
             if (progress >= ProgressBar.Maximum)
             {
